@@ -280,6 +280,54 @@ public partial class Plugin : BasePlugin
         }
     }
 
+    // 收集检查点数据前跳过已是 ID 136 的物品记录，其他物品保持原始收集行为。
+    private static bool TryCollectCaptureDataPrefix(
+        ref pItemSpawnData spawnData,
+        ref bool __result
+    )
+    {
+        try
+        {
+            if (spawnData.itemData.itemID_gearCRC != GrenadeItemId)
+            {
+                return true;
+            }
+
+            __result = false;
+            Log.LogInfo("检查点收集时跳过 ID 136 物品记录");
+            return false;
+        }
+        catch (Exception e)
+        {
+            Log.LogError("检查检查点收集记录失败，已保留原始捕获行为：");
+            Log.LogError(e);
+            return true;
+        }
+    }
+
+    // 原始收集得到 ID 136 时丢弃该记录。
+    private static void TryCollectCaptureDataPostfix(
+        ref pItemSpawnData spawnData,
+        ref bool __result
+    )
+    {
+        try
+        {
+            if (!__result || spawnData.itemData.itemID_gearCRC != GrenadeItemId)
+            {
+                return;
+            }
+
+            __result = false;
+            Log.LogInfo("检查点收集后丢弃 ID 136 物品记录");
+        }
+        catch (Exception e)
+        {
+            Log.LogError("检查检查点收集结果失败，已保留原始捕获行为：");
+            Log.LogError(e);
+        }
+    }
+
     private static bool ItemRecallSpawnPrefix(
         SNetwork.SNet_ReplicationManager<pItemSpawnData, ItemReplicator> __instance,
         pItemSpawnData spawnData
