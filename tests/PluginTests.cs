@@ -1,0 +1,204 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using ChainedPuzzles;
+using GameData;
+using GTFOshouleimod;
+using Player;
+using SNetwork;
+using Xunit;
+using Tables = GameData.GameDataBlockBase<GameData.ConsumableDistributionDataBlock>;
+
+// Harmony patches are global, so the plug-in is loaded once and the tests of this one class run
+// one at a time; each test starts from a reset session.
+public class PluginTests
+{
+    private static readonly string LoadLog;
+
+    static PluginTests()
+    {
+        LoadLog = Capture(() => new Plugin().Load());
+    }
+
+    public PluginTests()
+    {
+        SNet_Capture.OnResetSession();
+        SNet.IsMaster = true;
+        PlayerManager.LocalPlayerAgent = new PlayerAgent { PlayerName = "Host" };
+    }
+
+    [Fact]
+    public void LoadHooksEverythingAndLogsBanner()
+    {
+        Assert.Contains(" GlowStick To Grenade", LoadLog);
+        Assert.Contains("成功 Hook 消耗品生成、检查点缓冲区和投掷状态", LoadLog);
+        Assert.DoesNotContain("[Error", LoadLog);
+    }
+
+    [Fact]
+    public void SetupTurnsGlowSticksIntoGrenades()
+    {
+        var block = Table(10, 114, 130, 167, 174, 101);
+
+        string log = Capture(ConsumableDistributionDataBlock.Setup);
+
+        Assert.Equal(new uint[] { 136, 136, 136, 136, 101 }, block.SpawnData.Select(e => e.ItemID));
+        Assert.Contains("生成表 10: 167 -> 136", log);
+        Assert.Contains("共修改 4 个", log);
+    }
+
+    [Fact]
+    public void SetupLeavesOtherIdsAndNullEntriesAndChangesNothingTwice()
+    {
+        var block = Table(11, 113, 115, 136, 114);
+        block.SpawnData.Insert(0, null);
+
+        ConsumableDistributionDataBlock.Setup();
+        string second = Capture(ConsumableDistributionDataBlock.Setup);
+
+        Assert.Equal(new uint[] { 113, 115, 136, 136 }, block.SpawnData.Skip(1).Select(e => e.ItemID));
+        Assert.Contains("共修改 0 个", second);
+    }
+
+    [Fact]
+    public void GrenadeIsRefusedDuringCheckpointScanAndSave()
+    {
+        var grenade = Weapon(136);
+        var scanner = Scanner(true);
+
+        scanner.OnSyncStateChange(eBioscanStatus.Scanning, 0.01f);
+        Assert.False(Throws(grenade));
+        scanner.OnSyncStateChange(eBioscanStatus.Finished, 1f);
+        Assert.False(Throws(grenade));
+        SNet_Capture.OpenBuffer(eBufferType.Checkpoint, 1);
+        Assert.False(Throws(grenade));
+        SNet_Capture.CloseBuffer(eBufferType.Checkpoint);
+        Assert.True(Throws(grenade));
+    }
+
+    [Fact]
+    public void LockHoldsForGrenadeAndCheckpointOnly()
+    {
+        var grenade = Weapon(136);
+        var otherScan = Scanner(false);
+
+        SNet_Capture.OpenBuffer(eBufferType.Migration, 1);
+        otherScan.OnSyncStateChange(eBioscanStatus.Scanning, 0.5f);
+        Assert.True(Throws(grenade));
+
+        Scanner(true).OnSyncStateChange(eBioscanStatus.Scanning, 0.5f);
+        otherScan.OnSyncStateChange(eBioscanStatus.Waiting, 0f);
+        otherScan.OnDestroy();
+        Assert.False(Throws(grenade));
+        Assert.True(Throws(Weapon(114)));
+    }
+
+    [Fact]
+    public void EachReleasePathFreesTheLock()
+    {
+        var scanner = Scanner(true);
+        Action[] releases =
+        {
+            () => SNet_Capture.CloseBuffer(eBufferType.Checkpoint),
+            SNet_Capture.OnResetSession,
+            scanner.OnDestroy,
+            () => scanner.OnSyncStateChange(eBioscanStatus.Waiting, 0f),
+        };
+        foreach (var release in releases)
+        {
+            scanner.OnSyncStateChange(eBioscanStatus.Scanning, 0.5f);
+            Assert.False(Throws(Weapon(136)));
+            release();
+            Assert.True(Throws(Weapon(136)));
+        }
+
+        // A non-scanning state does not release while the checkpoint buffer is open.
+        SNet_Capture.OpenBuffer(eBufferType.Checkpoint, 1);
+        scanner.OnSyncStateChange(eBioscanStatus.Waiting, 0f);
+        Assert.False(Throws(Weapon(136)));
+    }
+
+    [Fact]
+    public void OpenBufferLockExpiresUnlessTheScannerScans()
+    {
+        SNet_Capture.OpenBuffer(eBufferType.Checkpoint, 1);
+        Thread.Sleep(1600);
+        Assert.True(Throws(Weapon(136)));
+
+        SNet_Capture.OpenBuffer(eBufferType.Checkpoint, 2);
+        Scanner(true).OnSyncStateChange(eBioscanStatus.Scanning, 0.5f);
+        Thread.Sleep(1600);
+        Assert.False(Throws(Weapon(136)));
+    }
+
+    [Fact]
+    public void ScanStartWarnsTheTeamOnce()
+    {
+        var scanner = Scanner(true);
+
+        string first = Capture(() => scanner.OnSyncStateChange(eBioscanStatus.Scanning, 0.01f));
+        string again = Capture(() => scanner.OnSyncStateChange(eBioscanStatus.Scanning, 0.02f));
+
+        var chat = first.Split('\n').Where(line => line.StartsWith("[Chat] Host: ")).ToArray();
+        Assert.Equal(3, chat.Length);
+        Assert.Contains("[警告]", chat[0]);
+        Assert.DoesNotContain("[Chat]", again);
+    }
+
+    [Fact]
+    public void OnlyTheMasterWithALocalPlayerWarns()
+    {
+        SNet.IsMaster = false;
+        string client = Capture(() => Scanner(true).OnSyncStateChange(eBioscanStatus.Scanning, 0.01f));
+        SNet_Capture.OnResetSession();
+        SNet.IsMaster = true;
+        PlayerManager.LocalPlayerAgent = null;
+        string noPlayer = Capture(() => Scanner(true).OnSyncStateChange(eBioscanStatus.Scanning, 0.01f));
+
+        Assert.DoesNotContain("[Chat]", client);
+        Assert.DoesNotContain("[Chat]", noPlayer);
+    }
+
+    private static string Capture(Action action)
+    {
+        var previous = Console.Out;
+        var writer = new StringWriter();
+        Console.SetOut(writer);
+        try
+        {
+            action();
+        }
+        finally
+        {
+            Console.SetOut(previous);
+        }
+        return writer.ToString();
+    }
+
+    private static ConsumableDistributionDataBlock Table(uint id, params uint[] itemIds)
+    {
+        var block = new ConsumableDistributionDataBlock { persistentID = id };
+        block.SpawnData.AddRange(itemIds.Select(itemId => new ConsumableSpawnEntry { ItemID = itemId }));
+        Tables.AddBlock(block);
+        return block;
+    }
+
+    private static ThrowingWeapon Weapon(uint itemId)
+    {
+        return new ThrowingWeapon { pItemData = new pItemData { itemID_gearCRC = itemId } };
+    }
+
+    private static CP_Bioscan_Core Scanner(bool checkpoint)
+    {
+        return new CP_Bioscan_Core { Owner = new ChainedPuzzleInstance { IsCheckpointScanner = checkpoint } };
+    }
+
+    private static bool Throws(ThrowingWeapon weapon)
+    {
+        int before = weapon.Throws;
+        weapon.ThrowRequested = true;
+        weapon.Update();
+        return weapon.Throws > before;
+    }
+}
