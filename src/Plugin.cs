@@ -183,9 +183,64 @@ public partial class Plugin : BasePlugin
                 )
             );
 
+            var itemSpawnCaptureMethod = AccessTools.Method(
+                typeof(SNetwork.SNet_Packet<pItemSpawnData>),
+                "CaptureToBuffer"
+            );
+            var itemRecallSpawnMethod = AccessTools.Method(
+                typeof(SNetwork.SNet_ReplicationManager<pItemSpawnData, ItemReplicator>),
+                "InternalSpawnCallback"
+            );
+            var getItemReplicatorMethod = AccessTools.Method(
+                typeof(SNet_ReplicationManager_Item),
+                "GetReplicator"
+            );
+            var recallBufferMethod = AccessTools.Method(
+                typeof(SNetwork.SNet_Capture),
+                "RecallBuffer"
+            );
+            if (
+                itemSpawnCaptureMethod == null ||
+                itemRecallSpawnMethod == null ||
+                getItemReplicatorMethod == null ||
+                recallBufferMethod == null
+            )
+            {
+                Log.LogError("找不到检查点捕获或读取方法！");
+                return;
+            }
+            harmony.Patch(
+                original: itemSpawnCaptureMethod,
+                prefix: new HarmonyMethod(
+                    typeof(Plugin), nameof(ItemSpawnPacketCapturePrefix)
+                )
+            );
+            harmony.Patch(
+                original: itemRecallSpawnMethod,
+                prefix: new HarmonyMethod(
+                    typeof(Plugin), nameof(ItemRecallSpawnPrefix)
+                )
+            );
+            harmony.Patch(
+                original: getItemReplicatorMethod,
+                prefix: new HarmonyMethod(
+                    typeof(Plugin), nameof(GetItemReplicatorPrefix)
+                )
+            );
+            harmony.Patch(
+                original: recallBufferMethod,
+                prefix: new HarmonyMethod(
+                    typeof(Plugin), nameof(RecallBufferPrefix)
+                ),
+                finalizer: new HarmonyMethod(
+                    typeof(Plugin), nameof(RecallBufferFinalizer)
+                )
+            );
+
             Log.LogInfo("成功 Hook 消耗品生成、检查点缓冲区和投掷状态");
             Log.LogInfo("关卡生成时将荧光棒分布项替换为手雷 ID 136");
             Log.LogInfo("检查点扫描 1%-100% 及最终保存期间禁止投掷 ID 136");
+            Log.LogInfo("检查点保存时过滤 ID 136，读取时跳过或修正不安全的物品记录");
         }
         catch (Exception e)
         {
