@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -7,6 +8,7 @@ using GameData;
 using GTFOshouleimod;
 using Player;
 using SNetwork;
+using UnityEngine;
 using Xunit;
 using Tables = GameData.GameDataBlockBase<GameData.ConsumableDistributionDataBlock>;
 
@@ -14,6 +16,7 @@ using Tables = GameData.GameDataBlockBase<GameData.ConsumableDistributionDataBlo
 // one at a time; each test starts from a reset session.
 public class PluginTests
 {
+    private const uint GrenadeId = 136;
     private static readonly string LoadLog;
 
     static PluginTests()
@@ -160,6 +163,84 @@ public class PluginTests
         Assert.DoesNotContain("[Chat]", noPlayer);
     }
 
+    [Fact]
+    public void CheckpointSaveLeavesGrenadesOut()
+    {
+        var items = Items(Prefab("GlowStick", 114), Prefab("Grenade", 136));
+        items.InternalSpawnCallback(Record(114, 0, 0));
+        items.InternalSpawnCallback(Record(GrenadeId, 1, 0));
+        items.InternalSpawnCallback(Record(114, 0, 0));
+        // The grenade's record carries 136 while its item reports a glow stick, and the other way
+        // round, so each of the two collection checks has a record of its own to drop.
+        items.m_spawned[1].Wrapper.Item.pItemData.itemID_gearCRC = 114;
+        items.m_spawned[2].Wrapper.Item.pItemData.itemID_gearCRC = GrenadeId;
+        Assert.Equal(new[] { true, false, false }, items.m_spawned.Select(Collects));
+
+        SNet_Capture.CaptureCheckpoint(1, items);
+        Assert.Equal(new uint[] { 114 }, BufferIds());
+
+        SNet_Capture.OpenBuffer(eBufferType.Checkpoint, 2);
+        items.m_spawnPacket.CaptureToBuffer(Record(GrenadeId, 1, 1), eCapturePass.FirstPass);
+        items.m_spawnPacket.CaptureToBuffer(Record(114, 0, 1), eCapturePass.FirstPass);
+        SNet_Capture.CloseBuffer(eBufferType.Checkpoint);
+        Assert.Equal(new uint[] { 114 }, BufferIds());
+    }
+
+    [Fact]
+    public void RecallSkipsFlaggedUnsafeRecordsAndRepairsTheOthers()
+    {
+        var items = Items(null, Prefab("GlowStick", 114));
+
+        items.InternalSpawnCallback(Record(GrenadeId, 1, 1));
+        items.InternalSpawnCallback(Record(114, 9, 1));
+        items.InternalSpawnCallback(Record(114, 0, 1));
+        Assert.Empty(items.m_spawned);
+
+        SNet_Capture.OpenBuffer(eBufferType.Checkpoint, 1);
+        items.m_spawnPacket.CaptureToBuffer(Record(114, 9, 0), eCapturePass.FirstPass);
+        items.m_spawnPacket.CaptureToBuffer(Record(114, 1, 1), eCapturePass.FirstPass);
+        SNet_Capture.CloseBuffer(eBufferType.Checkpoint);
+        SNet_Capture.RecallBuffer(eBufferType.Checkpoint);
+
+        Assert.Equal(new[] { (1, 114u), (1, 114u) }, Spawned(items));
+    }
+
+    [Fact]
+    public void RepairPrefersGrenadeThenGreenThenYellowThenNameThenFirst()
+    {
+        var cases = new (GameObject[] Prefabs, (int, uint)[] Expected)[]
+        {
+            (new[] { Prefab("Green", 114), Prefab("Grenade", 136) }, new[] { (1, GrenadeId) }),
+            (new[] { Prefab("Yellow", 174), Prefab("Green", 114) }, new[] { (1, 114u) }),
+            (new[] { Prefab("GlowBox", 101), Prefab("Yellow", 174) }, new[] { (1, 174u) }),
+            (new[] { Prefab("MediPack", 101), Prefab("RedStick", 130) }, new[] { (1, 114u) }),
+            (new[] { null, Prefab("MediPack", 101), Prefab("Ammo", 102) }, new[] { (1, 114u) }),
+            (new GameObject[] { null }, new (int, uint)[0]),
+        };
+        foreach (var (prefabs, expected) in cases)
+        {
+            var items = Items(prefabs);
+            SNet_Capture.OpenBuffer(eBufferType.Checkpoint, 1);
+            items.m_spawnPacket.CaptureToBuffer(Record(114, 9, 0), eCapturePass.FirstPass);
+            SNet_Capture.CloseBuffer(eBufferType.Checkpoint);
+            SNet_Capture.RecallBuffer(eBufferType.Checkpoint);
+
+            Assert.Equal(expected, Spawned(items));
+        }
+    }
+
+    [Fact]
+    public void LiveSpawnIsUntouchedAlsoAfterARecallThrew()
+    {
+        var items = Items(Prefab("GlowStick", 114), Prefab("Grenade", 136));
+
+        Assert.Throws<KeyNotFoundException>(() => SNet_Capture.RecallBuffer(eBufferType.Migration));
+        items.InternalSpawnCallback(Record(GrenadeId, 1, 0));
+
+        Assert.Equal(new[] { (1, GrenadeId) }, Spawned(items));
+        Assert.Throws<ArgumentOutOfRangeException>(() => items.InternalSpawnCallback(Record(114, 9, 0)));
+    }
+
     private static string Capture(Action action)
     {
         var previous = Console.Out;
@@ -182,6 +263,42 @@ public class PluginTests
         block.SpawnData.AddRange(itemIds.Select(itemId => new ConsumableSpawnEntry { ItemID = itemId }));
         Tables.AddBlock(block);
         return block;
+    }
+
+    private static SNet_ReplicationManager_Item Items(params GameObject[] prefabs)
+    {
+        var items = new SNet_ReplicationManager_Item();
+        items.m_prefabs.AddRange(prefabs);
+        return items;
+    }
+
+    private static GameObject Prefab(string name, uint itemId)
+    {
+        return new GameObject(name, new Item { pItemData = new pItemData { itemID_gearCRC = itemId } });
+    }
+
+    private static pItemSpawnData Record(uint itemId, ushort prefabId, byte isRecall)
+    {
+        var record = new pItemSpawnData { itemData = new pItemData { itemID_gearCRC = itemId } };
+        record.replicationData.PrefabID = prefabId;
+        record.replicationData.isRecall = isRecall;
+        return record;
+    }
+
+    private static bool Collects(ItemReplicator replicator)
+    {
+        var spawnData = replicator.SpawnData;
+        return replicator.Wrapper.TryCollectCaptureData(ref spawnData, out _);
+    }
+
+    private static uint[] BufferIds()
+    {
+        return SNet_Capture.GetBuffer(eBufferType.Checkpoint).Cast<pItemSpawnData>().Select(d => d.itemData.itemID_gearCRC).ToArray();
+    }
+
+    private static (int, uint)[] Spawned(SNet_ReplicationManager_Item items)
+    {
+        return items.m_spawned.Select(r => ((int)r.SpawnData.replicationData.PrefabID, r.SpawnData.itemData.itemID_gearCRC)).ToArray();
     }
 
     private static ThrowingWeapon Weapon(uint itemId)
