@@ -67,7 +67,7 @@ public class PluginTests
     [Fact]
     public void GrenadeIsRefusedDuringCheckpointScanAndSave()
     {
-        var grenade = Weapon(136);
+        var grenade = Weapon(GrenadeId);
         var scanner = Scanner(true);
 
         scanner.OnSyncStateChange(eBioscanStatus.Scanning, 0.01f);
@@ -83,7 +83,7 @@ public class PluginTests
     [Fact]
     public void LockHoldsForGrenadeAndCheckpointOnly()
     {
-        var grenade = Weapon(136);
+        var grenade = Weapon(GrenadeId);
         var otherScan = Scanner(false);
 
         SNet_Capture.OpenBuffer(eBufferType.Migration, 1);
@@ -111,15 +111,15 @@ public class PluginTests
         foreach (var release in releases)
         {
             scanner.OnSyncStateChange(eBioscanStatus.Scanning, 0.5f);
-            Assert.False(Throws(Weapon(136)));
+            Assert.False(Throws(Weapon(GrenadeId)));
             release();
-            Assert.True(Throws(Weapon(136)));
+            Assert.True(Throws(Weapon(GrenadeId)));
         }
 
         // A non-scanning state does not release while the checkpoint buffer is open.
         SNet_Capture.OpenBuffer(eBufferType.Checkpoint, 1);
         scanner.OnSyncStateChange(eBioscanStatus.Waiting, 0f);
-        Assert.False(Throws(Weapon(136)));
+        Assert.False(Throws(Weapon(GrenadeId)));
     }
 
     [Fact]
@@ -127,12 +127,12 @@ public class PluginTests
     {
         SNet_Capture.OpenBuffer(eBufferType.Checkpoint, 1);
         Thread.Sleep(1600);
-        Assert.True(Throws(Weapon(136)));
+        Assert.True(Throws(Weapon(GrenadeId)));
 
         SNet_Capture.OpenBuffer(eBufferType.Checkpoint, 2);
         Scanner(true).OnSyncStateChange(eBioscanStatus.Scanning, 0.5f);
         Thread.Sleep(1600);
-        Assert.False(Throws(Weapon(136)));
+        Assert.False(Throws(Weapon(GrenadeId)));
     }
 
     [Fact]
