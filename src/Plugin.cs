@@ -266,9 +266,7 @@ public partial class Plugin : BasePlugin
                     continue;
                 }
 
-                var spawnItems = block.SpawnData;
-
-                var enumerator = spawnItems.GetEnumerator();
+                var enumerator = block.SpawnData.GetEnumerator();
                 while (enumerator.MoveNext())
                 {
                     var spawnData = enumerator.Current;
@@ -493,17 +491,15 @@ public partial class Plugin : BasePlugin
                 );
             if (recovered)
             {
-                ushort oldPrefabId = prefabId;
-                uint oldItemId = itemId;
                 // spawnData is passed by ref, so the original runs with the repaired prefab index
                 // and item id.
                 spawnData.replicationData.PrefabID = recoveredPrefabId;
                 spawnData.itemData.itemID_gearCRC = recoveredActualItemId;
                 Log.LogWarning(
                     "已修正不安全的检查点物品记录：" +
-                    "ItemID=" + oldItemId +
+                    "ItemID=" + itemId +
                     " -> " + recoveredActualItemId +
-                    ", PrefabID=" + oldPrefabId +
+                    ", PrefabID=" + prefabId +
                     " -> " + recoveredPrefabId +
                     ", ReplacementPrefab=" + recoveredPrefabName +
                     ", RecallDepth=" + _checkpointRecallDepth
